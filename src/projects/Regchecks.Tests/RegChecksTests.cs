@@ -23,6 +23,9 @@ namespace RegChecks.Tests
 
         public RegChecksTests()
         {
+            // Clear no registry but the test output's own (UseOwnRegistry in the csproj points Mono at it).
+            Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"), Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"));
+            Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "home"), Environment.GetEnvironmentVariable("HOME"));
             foreach (RegistryKey hive in new[] { Registry.LocalMachine, Registry.ClassesRoot, Registry.CurrentUser })
             {
                 foreach (string name in hive.GetSubKeyNames())
