@@ -1,4 +1,4 @@
-/* Tests of RegChecks on Mono's registry, whose stores RegChecks.runsettings puts under the test output folder. */
+/* Tests of RegChecks on Mono's registry, whose stores the csproj's UseOwnRegistry target puts under the test output folder. */
 
 using System;
 using System.IO;
