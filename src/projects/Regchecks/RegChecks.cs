@@ -158,10 +158,10 @@ namespace RegChecks
         {
             // http://msdn.microsoft.com/en-us/library/ee441228.aspx
             int numberOfOutlookDataFiles = 0;
-            foreach (string pstOrOstFile in FindAllPstAndOstDirectories())
+            foreach (string pstOrOstDirectory in FindAllPstAndOstDirectories())
             {
-                numberOfOutlookDataFiles += Directory.GetFiles(pstOrOstFile, "*.pst", SearchOption.TopDirectoryOnly).Length;
-                numberOfOutlookDataFiles += Directory.GetFiles(pstOrOstFile, "*.ost", SearchOption.TopDirectoryOnly).Length;
+                numberOfOutlookDataFiles += Directory.GetFiles(pstOrOstDirectory, "*.pst", SearchOption.TopDirectoryOnly).Length;
+                numberOfOutlookDataFiles += Directory.GetFiles(pstOrOstDirectory, "*.ost", SearchOption.TopDirectoryOnly).Length;
             }
 
             return numberOfOutlookDataFiles > 0;
